@@ -6,7 +6,7 @@ using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi;
 
-public enum AudioClientShareMode { Shared, Exclusive }
+public enum AudioClientShareMode { Shared }
 
 public sealed class MMDevice : IDisposable
 {
