@@ -53,17 +53,20 @@ public static class Sounds
 
     public static void Play(byte[] wav, double volume)
     {
+        WaveFileReader? reader = null;
+        MMDevice? device = null;
+        WasapiOut? output = null;
         try
         {
-            var reader = new WaveFileReader(new MemoryStream(wav));
+            reader = new WaveFileReader(new MemoryStream(wav));
             ISampleProvider src = reader.ToSampleProvider();
             // Volume is clamped to 0..1 whatever the settings hold.
             src = new VolumeSampleProvider(src) { Volume = (float)Math.Clamp(volume, 0, 1) };
 
             // Аппаратное устройство вывода (спека §30.17): выбранный в настройках источник; нет — дефолт.
-            var device = AudioDevices.OutputById(AppSettings.Shared.SoundDeviceId);
+            device = AudioDevices.OutputById(AppSettings.Shared.SoundDeviceId);
             // With no saved device or an unknown id, the system default output is used.
-            WasapiOut output = device != null
+            output = device != null
                 ? new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: 80)
                 : new WasapiOut(AudioClientShareMode.Shared, latency: 80);
             output.Init(src);
@@ -94,6 +97,11 @@ public static class Sounds
         catch (Exception ex)
         {
             Log.Write($"звук не проигран: {ex.Message}");
+            // Устройство не запустилось: всё созданное снимается с учёта и освобождается.
+            lock (Gate) Playing.RemoveAll(d => d == output || d == reader || d == device);
+            try
+            { output?.Dispose(); reader?.Dispose(); device?.Dispose(); }
+            catch { }
         }
     }
 }

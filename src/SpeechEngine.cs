@@ -52,6 +52,7 @@ public sealed class SpeechEngine : IDisposable
                 Log.Write($"распознавание: модель {model.Id} не загрузилась: {ex.Message}");
                 // After a failed load nothing is kept, even an old model that worked; the next
                 // call tries again.
+                _recognizer?.Dispose();
                 _recognizer = null;
                 _loadedKey = "";
                 return false;

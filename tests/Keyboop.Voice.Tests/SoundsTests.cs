@@ -1,3 +1,4 @@
+using System.Reflection;
 using Keyboop.Core;
 using NAudio.Wave;
 
@@ -53,6 +54,18 @@ public class SoundsTests : IDisposable
         var played = Assert.Single(Directory.GetFiles(Path.Combine(TestEnvironment.Endpoints, "default")));
         using var reader = new WaveFileReader(played);
         Assert.Equal(new WaveFileReader(new MemoryStream(_keyboop)).TotalTime, reader.TotalTime);
+    }
+
+    [Fact]
+    public void PlaybackThatFailsToStartKeepsNothingInPlaying()
+    {
+        Directory.CreateDirectory(TestEnvironment.Endpoints);
+        File.WriteAllText(Path.Combine(TestEnvironment.Endpoints, "default"), ""); // устройство занято
+
+        Sounds.PlayNamed(Sounds.KeyboopName, 1, _keyboop);
+
+        var playing = typeof(Sounds).GetField("Playing", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Empty((List<IDisposable>)playing.GetValue(null)!);
     }
 
     private static byte[] Tone(double seconds, float amplitude)
