@@ -34,7 +34,7 @@ public sealed class SpeechEngine : IDisposable
             try
             {
                 var config = BuildConfig(model, language);
-                var sw = DateTime.UtcNow;
+                var started = DateTime.UtcNow;
                 // The new recognizer is built while the lock is held, so a Transcribe call waits
                 // instead of seeing a half-swapped model.
                 var newRec = new OfflineRecognizer(config);
@@ -44,7 +44,7 @@ public sealed class SpeechEngine : IDisposable
                 _recognizer?.Dispose();
                 _recognizer = newRec;
                 _loadedKey = key;
-                Log.Write($"распознавание: модель {model.Id} загружена за {(DateTime.UtcNow - sw).TotalMilliseconds:F0} мс");
+                Log.Write($"распознавание: модель {model.Id} загружена за {(DateTime.UtcNow - started).TotalMilliseconds:F0} мс");
                 return true;
             }
             catch (Exception ex)
